@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Web.Script.Serialization;
+using static System.Guid;
+using System.Windows.Forms;
+
+namespace ralteNex.Models
+{
+    public static class ContactJsonExtension
+    {
+        /// <summary>
+        /// Yields entries of the first list not found in the second, in their original order.
+        /// Duplicates in the first list are all returned.
+        /// </summary>
+        public static IEnumerable<ContactJson> Except(this List<ContactJson> contacts1, IEnumerable<ContactJson> contacts)
+        {
+            foreach (var Contact in contacts1)
+            {
+                // Contains uses Equals(ContactJson) through IEquatable, so matching compares name
+                // and number.
+                if (!contacts.Contains(Contact))
+                    yield return Contact;
+            }
+        }
+    }
+
+    public class ContactJson : IEquatable<ContactJson>
+    {
+        public string name { get; set; }
+        public string number { get; set; }
+
+        /// <summary>
+        /// Two contacts are equal only when both name and number match exactly, with case and
+        /// spacing counted.
+        /// </summary>
+        public bool Equals(ContactJson other)
+        {
+            if (other == null) return false;
+
+            if (this.name != other.name ||
+                this.number != other.number)
+                return false;
+
+            return true;
+        }
+    }
+}
