@@ -243,8 +243,8 @@ namespace ralteNex
                                         for (int i = 1; i < currentSrv.priority; i++)
                                         {
                                             // Find runs inside the loop body, so the lambda reads
-                                            // the current i. Finding nothing only logs a warning
-                                            // and leaves isPriorityValide as it was.
+                                            // the current i. A level that no service holds does not
+                                            // block the takeover.
                                             match2 = delegate (WindowsServiceDescription s) { return s.priority == i; };
                                             currentSrv2 = lstWindowsServicesDescriptions.Find(match2);
                                             if (currentSrv2 != null)
@@ -260,11 +260,9 @@ namespace ralteNex
                                             else
                                             {
                                                 Log("checkSrvMaintenanceAndProcess", "WARNING", "Invalid Priority Sequence - No services with priority between 1 and " + (currentSrv.priority - 1) + " were found and current service priority is not 1 - Current service will be turned ON", DateTime.Now);
+                                                isPriorityValide = true;
                                             }
                                         }
-                                        // If no lower priority row exists at all, isPriorityValide
-                                        // stays false and no takeover happens, even though the
-                                        // warning text says otherwise.
                                         if (isPriorityValide)
                                         {
                                             responseAfterSwitch = updateService("srv_status", "ON", item.srv_name);

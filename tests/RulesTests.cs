@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.ServiceProcess;
 using ralteNex.Models;
 using Xunit;
 
@@ -36,6 +37,15 @@ namespace ralteNex.Tests
             };
 
             Assert.Equal(new[] { "Bob", "Cy" }, ContactJsonExtension.Except(stored, uploaded).Select(c => c.name));
+        }
+
+        [Fact]
+        public void InstallerInstallsServiceRalteNexUnderLocalSystem()
+        {
+            ProjectInstaller installer = new ProjectInstaller();
+
+            Assert.Equal("ralteNex", installer.Installers.OfType<ServiceInstaller>().Single().ServiceName);
+            Assert.Equal(ServiceAccount.LocalSystem, installer.Installers.OfType<ServiceProcessInstaller>().Single().Account);
         }
     }
 }
