@@ -58,7 +58,7 @@ def split_batch(sql):
 
 def translate_schema(sql):
     sql = re.sub(r'\(\s*max\s*\)', '', sql, flags=re.I)
-    return re.sub(r'\b\w*int\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+not\s+null)?(\s+primary\s+key)?',
+    return re.sub(r'\b\w*int\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+primary\s+key)?',
                   'integer primary key autoincrement', sql, flags=re.I)
 
 
@@ -93,7 +93,7 @@ class Database:
             return kind, None, [], None
         for var, name in tables.items():
             sql = re.sub(r'@' + var + r'\b', name, sql, flags=re.I)
-        top = re.match(r'(select\s+)top\s*\(?\s*(\d+)\s*\)?\s+(.*)$', sql, re.I | re.S)
+        top = re.match(r'(select\s+)top\s+(\d+)\s+(.*)$', sql, re.I | re.S)
         if top:
             sql = top.group(1) + top.group(3) + ' limit ' + top.group(2)
         target = None
@@ -148,7 +148,7 @@ class Reader:
         name = self.text(self.unpack('B'))
         self.unpack('B')  # status flags
         kind = self.unpack('B')
-        if kind in (0xE7, 0xEF):
+        if kind == 0xE7:
             size = self.unpack('H')
             self.take(5)
             if size == 0xFFFF:
