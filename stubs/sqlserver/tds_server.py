@@ -79,6 +79,8 @@ class Database:
             try:
                 for statement in split_batch(sql):
                     results.append(self.statement(statement, params, tables))
+            except sqlite3.Error as e:
+                raise SqlError(str(e))
             finally:
                 for name in tables.values():
                     self.db.execute('drop table if exists temp.' + name)
@@ -103,11 +105,8 @@ class Database:
             columns = re.sub(r'inserted\.', '', output.group(1), flags=re.I)
             sql = sql[:output.start()] + sql[output.end():] + ' returning ' + columns
             target = output.group(2)
-        try:
-            cursor = self.db.execute(sql, params)
-            rows = cursor.fetchall()
-        except sqlite3.Error as e:
-            raise SqlError(str(e))
+        cursor = self.db.execute(sql, params)
+        rows = cursor.fetchall()
         if target:
             marks = ','.join('?' * len(cursor.description))
             self.db.executemany('insert into %s values (%s)' % (target, marks), rows)
@@ -127,9 +126,9 @@ class Reader:
         return chunk
 
     def unpack(self, fmt):
-        values = struct.unpack_from('<' + fmt, self.data, self.pos)
+        value = struct.unpack_from('<' + fmt, self.data, self.pos)[0]
         self.pos += struct.calcsize('<' + fmt)
-        return values if len(values) > 1 else values[0]
+        return value
 
     def text(self, chars):
         return self.take(chars * 2).decode('utf-16-le')
