@@ -767,6 +767,7 @@ namespace ralteNex
         {
             SqlCommand cmd = null;
             SqlConnection con = null;
+            int textFileTries = 3;
             try
             {
                 con = new SqlConnection(@conStringLogs);
@@ -791,18 +792,18 @@ namespace ralteNex
                 con.Close();
 
                 // logTextFile returns true on failure. These loops therefore retry the file write
-                // until it succeeds and block the caller while the file cannot be written.
+                // up to textFileTries times, after which the line is lost.
                 if (i != 1)
                 {
-                    //Trying to log Into the text file untill it succeeds
-                    while (logTextFile(eventName, eventType, description, date)) { }
+                    //Trying to log Into the text file untill it succeeds or the tries run out
+                    while (logTextFile(eventName, eventType, description, date) && --textFileTries > 0) { }
                 }
             }
             catch (Exception ec)
             {
                 logTextFile("ERROR", "Exception in LogService Function", ec.Message, DateTime.Now);
-                //Trying to log Into the text file untill it succeeds
-                while (logTextFile(eventName, eventType, description, date)) { }
+                //Trying to log Into the text file untill it succeeds or the tries run out
+                while (logTextFile(eventName, eventType, description, date) && --textFileTries > 0) { }
             }
             finally
             {
@@ -827,13 +828,15 @@ namespace ralteNex
                 //Fails silently if it already exists
                 System.IO.Directory.CreateDirectory(root_directory);
                 string file_name = root_directory + "/" + DateTime.Now.ToString("dd") + ".txt";
-                FileStream fs = new FileStream(@file_name, FileMode.Append, FileAccess.Write);
-                StringBuilder sb = new StringBuilder();
-                sb.Append("eventName : ").Append(eventName).Append(", eventType : ").Append(eventType).Append(", description : \"").Append(description).Append("\", date : ").Append(date);
+                using (FileStream fs = new FileStream(@file_name, FileMode.Append, FileAccess.Write))
+                {
+                    StringBuilder sb = new StringBuilder();
+                    sb.Append("eventName : ").Append(eventName).Append(", eventType : ").Append(eventType).Append(", description : \"").Append(description).Append("\", date : ").Append(date);
 
-                StreamWriter streamWriter = new StreamWriter(fs);
-                streamWriter.WriteLine(sb.ToString());
-                streamWriter.Close();
+                    StreamWriter streamWriter = new StreamWriter(fs);
+                    streamWriter.WriteLine(sb.ToString());
+                    streamWriter.Close();
+                }
                 return false;
             }
             catch (Exception)

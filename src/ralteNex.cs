@@ -13,6 +13,7 @@ namespace ralteNex
     {
         System.Timers.Timer timer;
         int timerTick;
+        bool isStopped;
         AESEncDecryption clsEnc;
         
         public ralteNex()
@@ -169,20 +170,22 @@ namespace ralteNex
             finally
             {
                 // Re-enables the timer on every path, including exceptions, so the service keeps
-                // polling.
-                timer.Enabled = true;
+                // polling until OnStop.
+                timer.Enabled = !isStopped;
             }
         }
 
         protected override void OnStart(string[] args)
         {
             Functions.getInstance().Log("START", "START", "initialTimerDelay = " + Functions.getInstance().defaultTimerDelay, DateTime.Now);
+            isStopped = false;
             timer.Enabled = true;
         }
 
         protected override void OnStop()
         {
             Functions.getInstance().Log("STOP", "STOP", "Ticks = " + timerTick, DateTime.Now);
+            isStopped = true;
             timer.Enabled = false;
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -116,6 +117,8 @@ namespace ralteNex.Tests
             {
                 functions.conStringLogs = "Data Source=127.0.0.1,1;User ID=ralteNex;Password=ralteNex;Connect Timeout=5";
                 functions.Log("FailoverTests", "CHECK", "log database down", DateTime.Now);
+                using (new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.None))
+                    Assert.True(Task.Run(() => functions.Log("FailoverTests", "CHECK", "text file locked", DateTime.Now)).Wait(30000), "Log did not return while the text file was locked");
             }
             finally
             {
