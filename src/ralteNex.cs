@@ -11,7 +11,7 @@ namespace ralteNex
 {
     public partial class ralteNex : ServiceBase
     {
-        System.Timers.Timer timer;
+        Timer timer;
         int timerTick;
         bool isStopped;
         AESEncDecryption clsEnc;
@@ -19,7 +19,7 @@ namespace ralteNex
         public ralteNex()
         {
             InitializeComponent();
-            timer = new System.Timers.Timer(Functions.getInstance().defaultTimerDelay);
+            timer = new Timer(Functions.getInstance().defaultTimerDelay);
             timer.Elapsed += new ElapsedEventHandler(WorkProcess);
             clsEnc = new AESEncDecryption();
         }
@@ -35,9 +35,9 @@ namespace ralteNex
                 timer.Enabled = false;
                 timerTick = timerTick + 1;
                 Functions.getInstance().Log("PROCESS", "IN", "CURRENT TICK = " + timerTick, DateTime.Now);
-               // A missing config or a zero delay skips all work and falls back to the default
-               // interval.
-               global::ralteNex.Models.ContactsConfig cc = Functions.getInstance().getContactsConfig();
+                // A missing config or a zero delay skips all work and falls back to the default
+                // interval.
+                Models.ContactsConfig cc = Functions.getInstance().getContactsConfig();
                 if (cc != null && cc.srv_MsTimeDelay != 0)
                 {
                     Dictionary<string, object> newStuffs = new Dictionary<string, object>();
