@@ -233,8 +233,8 @@ namespace ralteNex
                                     else
                                     {
                                         bool isPriorityValide = false;
-                                        Predicate<WindowsServiceDescription> match2 = null;
-                                        WindowsServiceDescription currentSrv2 = null;
+                                        Predicate<WindowsServiceDescription> matchPriority = null;
+                                        WindowsServiceDescription higherPrioritySrv = null;
                                         // A lower-priority instance takes over only if every
                                         // existing service with priority 1 up to its own minus 1
                                         // is also stalled. The first healthy one stops the search.
@@ -245,11 +245,11 @@ namespace ralteNex
                                             // Find runs inside the loop body, so the lambda reads
                                             // the current i. A level that no service holds does not
                                             // block the takeover.
-                                            match2 = delegate (WindowsServiceDescription s) { return s.priority == i; };
-                                            currentSrv2 = lstWindowsServicesDescriptions.Find(match2);
-                                            if (currentSrv2 != null)
+                                            matchPriority = delegate (WindowsServiceDescription s) { return s.priority == i; };
+                                            higherPrioritySrv = lstWindowsServicesDescriptions.Find(matchPriority);
+                                            if (higherPrioritySrv != null)
                                             {
-                                                if (currentSrv2.srv_dateProcessed.AddMinutes(srv_minutesToNotifyMaintenance) <= DateTime.Now)
+                                                if (higherPrioritySrv.srv_dateProcessed.AddMinutes(srv_minutesToNotifyMaintenance) <= DateTime.Now)
                                                     isPriorityValide = true;
                                                 else
                                                 {
@@ -279,8 +279,8 @@ namespace ralteNex
                                     // affected row.
                                     if (responseAfterSwitch.Trim().ToLower().Equals("true"))
                                     {
-                                        List<WindowsServiceDescription> lstWindowsServicesDescriptions2 = getContactsServicesDetails();
-                                        Log("checkSrvMaintenanceAndProcess", "Contacts SERVICES STATUS AFTER SWITCH", lstWindowsServicesDescriptions2 == null ? "getRefreshServicesDetailsReturned NULL" : serializeToJSON(lstWindowsServicesDescriptions2), DateTime.Now);
+                                        List<WindowsServiceDescription> lstWindowsServicesDescriptionsAfterSwitch = getContactsServicesDetails();
+                                        Log("checkSrvMaintenanceAndProcess", "Contacts SERVICES STATUS AFTER SWITCH", lstWindowsServicesDescriptionsAfterSwitch == null ? "getRefreshServicesDetailsReturned NULL" : serializeToJSON(lstWindowsServicesDescriptionsAfterSwitch), DateTime.Now);
                                         ModuleNotification notification = new ModuleNotification();
                                         notification.subject = "Service " + srvName + " Maintenance";
                                         notification.body = "AutoSwitch Mode " + (srv_autoSwitch ? "ON" : "OFF") + " : Service " + item.srv_name + " not running since " + (DateTime.Now - item.srv_dateProcessed).Days + " Days " + (DateTime.Now - item.srv_dateProcessed).Hours + " Hours " + (DateTime.Now - item.srv_dateProcessed).Minutes + " Minutes. Service " + srvName + " is turned ON instead at priority : " + currentSrv.priority;
