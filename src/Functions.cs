@@ -403,7 +403,7 @@ namespace ralteNex
 
                 cmd.Parameters.AddWithValue("@isNotificationPopUp", true);
                 cmd.Parameters.AddWithValue("@isRead", false);
-                cmd.Parameters.AddWithValue("@dateGenerated", (DateTime.Now.ToString("yyyyMMddHHmmssfff")));
+                cmd.Parameters.AddWithValue("@dateGenerated", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
 
 
 
@@ -493,8 +493,8 @@ namespace ralteNex
                         cc.srv_MsTimeDelay = dr["srv_MsTimeDelay"] == DBNull.Value ? 0 : int.Parse(dr["srv_MsTimeDelay"].ToString());
                         // Dates in this table are parsed as yyyyMMddHHmmss with no milliseconds. A
                         // value in any other shape throws and makes the whole call return null.
-                        cc.DateCreated = dr["dateCreated"] == DBNull.Value ? DateTime.MinValue : dr["dateCreated"].ToString().Equals("") ? DateTime.MinValue : DateTime.ParseExact(dr["dateCreated"].ToString(), "yyyyMMddHHmmss", null); ;
-                        cc.DateTreated = dr["dateTreated"] == DBNull.Value ? DateTime.MinValue : dr["dateTreated"].ToString().Equals("") ? DateTime.MinValue : DateTime.ParseExact(dr["dateTreated"].ToString(), "yyyyMMddHHmmss", null); ;
+                        cc.DateCreated = dr["dateCreated"] == DBNull.Value ? DateTime.MinValue : dr["dateCreated"].ToString().Equals("") ? DateTime.MinValue : DateTime.ParseExact(dr["dateCreated"].ToString(), "yyyyMMddHHmmss", null);
+                        cc.DateTreated = dr["dateTreated"] == DBNull.Value ? DateTime.MinValue : dr["dateTreated"].ToString().Equals("") ? DateTime.MinValue : DateTime.ParseExact(dr["dateTreated"].ToString(), "yyyyMMddHHmmss", null);
                         cc.srv_minutesToNotifyMaintenance = dr["srv_minutesToNotifyMaintenance"] == DBNull.Value ? 0 : int.Parse(dr["srv_minutesToNotifyMaintenance"].ToString());
                         // bool.Parse accepts only "True" or "False" as text, in any case. A bit
                         // column read through ToString gives "True" or "False".
@@ -528,14 +528,6 @@ namespace ralteNex
             finally
             {
 
-                if (con.State == System.Data.ConnectionState.Open)
-                {
-                    con.Close();
-                }
-                if (con.State == System.Data.ConnectionState.Open)
-                {
-                    con.Close();
-                }
                 if (con.State == System.Data.ConnectionState.Open)
                 {
                     con.Close();
@@ -630,14 +622,6 @@ namespace ralteNex
                 {
                     con.Close();
                 }
-                if (con.State == System.Data.ConnectionState.Open)
-                {
-                    con.Close();
-                }
-                if (con.State == System.Data.ConnectionState.Open)
-                {
-                    con.Close();
-                }
             }
         }
 
@@ -699,11 +683,11 @@ namespace ralteNex
                     {
                         ws = new WindowsServiceDescription();
                         ws.id = dr["id"] == DBNull.Value ? 0 : int.Parse(dr["id"].ToString());
-                        ws.srv_dateCreated = dr["srv_dateCreated"] == DBNull.Value ? DateTime.MinValue : dr["srv_dateCreated"].ToString().Equals("") ? DateTime.MinValue : DateTime.ParseExact(dr["srv_dateCreated"].ToString(), "yyyyMMddHHmmssfff", null); ;
+                        ws.srv_dateCreated = dr["srv_dateCreated"] == DBNull.Value ? DateTime.MinValue : dr["srv_dateCreated"].ToString().Equals("") ? DateTime.MinValue : DateTime.ParseExact(dr["srv_dateCreated"].ToString(), "yyyyMMddHHmmssfff", null);
                         // Heartbeats are stored as yyyyMMddHHmmssfff, the same format
                         // updateService writes. A NULL or empty value becomes MinValue, which
                         // always reads as stalled.
-                        ws.srv_dateProcessed = dr["srv_dateProcessed"] == DBNull.Value ? DateTime.MinValue : dr["srv_dateProcessed"].ToString().Equals("") ? DateTime.MinValue : DateTime.ParseExact(dr["srv_dateProcessed"].ToString(), "yyyyMMddHHmmssfff", null); ;
+                        ws.srv_dateProcessed = dr["srv_dateProcessed"] == DBNull.Value ? DateTime.MinValue : dr["srv_dateProcessed"].ToString().Equals("") ? DateTime.MinValue : DateTime.ParseExact(dr["srv_dateProcessed"].ToString(), "yyyyMMddHHmmssfff", null);
                         ws.srv_name = dr["srv_name"] == DBNull.Value ? "" : dr["srv_name"].ToString();
                         ws.srv_status = dr["srv_status"] == DBNull.Value ? "" : dr["srv_status"].ToString();
                         ws.srv_TreatedBy = dr["srv_TreatedBy"] == DBNull.Value ? 0 : int.Parse(dr["srv_TreatedBy"].ToString());
@@ -751,8 +735,7 @@ namespace ralteNex
         }
         public T deserializeJSON<T>(String str)
         {
-            T obj = JSONserializer.Deserialize<T>(str);
-            return obj;
+            return JSONserializer.Deserialize<T>(str);
         }
 
 
@@ -1434,10 +1417,6 @@ namespace ralteNex
                     }
                 }
 
-                // Both branches return null, so the length test does not change the result.
-                if(str.Length<10)
-                    return null;
-               
                 return null;
             }
             catch(Exception ex)
