@@ -24,13 +24,13 @@ namespace ralteNex.Models
         /// Yields entries of the first list not found in the second, in their original order.
         /// Duplicates in the first list are all returned.
         /// </summary>
-        public static IEnumerable<ContactJson> Except(this List<ContactJson> contacts1, IEnumerable<ContactJson> contacts)
+        public static IEnumerable<ContactJson> Except(this List<ContactJson> first, IEnumerable<ContactJson> second)
         {
-            foreach (var Contact in contacts1)
+            foreach (var Contact in first)
             {
                 // Contains uses Equals(ContactJson) through IEquatable, so matching compares name
                 // and number.
-                if (!contacts.Contains(Contact))
+                if (!second.Contains(Contact))
                     yield return Contact;
             }
         }
